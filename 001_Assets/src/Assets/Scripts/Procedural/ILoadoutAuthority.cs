@@ -1,0 +1,7 @@
+namespace NomadGame.Fleet
+{
+    public interface ILoadoutAuthority
+    {
+        bool TryInstall(Loadout request, out string reason);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Unity.Pipeline.Commands
+{
+    internal enum CommandLogLevel
+    {
+        Error,
+        Warning,
+        Info,
+        Debug,
+    }
+}
