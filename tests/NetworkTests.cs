@@ -39,7 +39,7 @@ namespace Nomad.Tests
             Environment.SetEnvironmentVariable("RANGER_ACCOUNT_STORE", Path.Combine(folder, "accounts.json"));
             Environment.SetEnvironmentVariable("NOMAD_PERSISTENT_DATA", folder);
             session = new GameObject("Ranger multiplayer").AddComponent<RangerNetworkSession>();
-            Assert.True(session.StartServer((ushort)port));
+            Assert.True(session.StartServer((ushort)port), session.Message);
         }
 
         public void Dispose()
