@@ -107,7 +107,6 @@ namespace UnityStandIn
             foreach (var p in Keyboard.current.keys) if (string.Equals(p.Key, name, System.StringComparison.OrdinalIgnoreCase)) return p.Value;
             throw new System.ArgumentException("unknown key: " + name);
         }
-        public static bool IsKey(string name) { try { Key(name); return true; } catch (System.ArgumentException) { return false; } }
 
         static ButtonControl Button(string name) => name?.ToLowerInvariant() switch
         {

@@ -53,6 +53,8 @@ namespace UnityStandIn
             Scene.Clear();
             Resources.Clear();
             QuitRequested = false; ExitCode = 0;
+            InputState.Reset();
+            ScreenRecord.Reset();
         }
     }
 

@@ -14,9 +14,6 @@ namespace UnityEngine
         public static void SetString(string key, string value) => Set(key, value);
         public static void SetInt(string key, int value) => Set(key, value);
         public static void SetFloat(string key, float value) => Set(key, value);
-        public static bool HasKey(string key) { lock (values) return values.ContainsKey(key); }
-        public static void DeleteKey(string key) { lock (values) values.Remove(key); }
-        public static void DeleteAll() { lock (values) values.Clear(); }
         public static void Save() { }
     }
 
@@ -47,10 +44,9 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
-        static int level = 5;
+        const int level = 5;
         public static string[] names { get; } = { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
         public static int GetQualityLevel() => level;
-        public static void SetQualityLevel(int index) => level = Mathf.Clamp(index, 0, names.Length - 1);
     }
 
     public static class RenderSettings
