@@ -24,10 +24,6 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) => bag.values[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => bag.values[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => bag.Get(nameID, new Color(0, 0, 0, 0));
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => bag.Get(nameID, 0f);
     }
 
     public class Shader : Object
@@ -55,7 +51,6 @@ namespace UnityEngine
         public Color GetColor(int nameID) => bag.Get(nameID, nameID == Shader.PropertyToID("_BaseColor") || nameID == Shader.PropertyToID("_Color") ? Color.white : Color.black);
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => bag.values[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => bag.Get(nameID, nameID == Shader.PropertyToID("_Smoothness") ? 0.5f : 0f);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         internal override Object CloneAsset() { var m = new Material(this) { name = name + "(Clone)" }; return m; }

@@ -43,7 +43,6 @@ namespace UnityEngine
         public float widthMultiplier { get; set; } = 1;
         public int positionCount { get => positions.Length; set => Array.Resize(ref positions, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public class ParticleSystemRenderer : Renderer
@@ -118,9 +117,7 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip;
         public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
     }
 
@@ -132,7 +129,6 @@ namespace UnityEngine
 
     public struct AnimatorClipInfo
     {
-        public AnimatorClipInfo(float weight) { this.weight = weight; }
         public float weight { get; }
     }
 
@@ -160,7 +156,6 @@ namespace UnityEngine
         bool playing = true;
         public bool isPlaying => playing;
         public void Play() => playing = true;
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => playing = false;
         public void Clear() { }
         public void Emit(int count) { }
@@ -237,7 +232,6 @@ namespace UnityEngine
             public MinMaxCurve(float multiplier, AnimationCurve curve) { curveMultiplier = multiplier; this.curve = curve; constantMin = constantMax = 0; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public float curveMultiplier { get; set; }
             public AnimationCurve curve { get; set; }
             public static implicit operator MinMaxCurve(float constant) => new(constant);

@@ -25,7 +25,6 @@ namespace UnityEngine
     {
         public string text;
         public GUIContent() { text = ""; }
-        public GUIContent(string text) { this.text = text; }
         public static GUIContent none => new();
     }
 

@@ -364,7 +364,6 @@ namespace UnityEngine
         public static bool isBatchMode => System.Environment.GetCommandLineArgs().Any(a => a.Equals("-batchmode", StringComparison.OrdinalIgnoreCase));
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
-        public static void Quit() => Quit(0);
         public static void Quit(int exitCode) { UnityStandIn.PlayerLoop.QuitRequested = true; UnityStandIn.PlayerLoop.ExitCode = exitCode; }
     }
 
@@ -375,10 +374,7 @@ namespace UnityEngine
         {
             lock (Console.Error) Console.Error.WriteLine(kind + (message ?? "Null") + (context is null ? "" : $" (context: {context.name})"));
         }
-        public static void Log(object message) => Write("", message, null);
-        public static void Log(object message, Object context) => Write("", message, context);
         public static void LogWarning(object message) => Write("Warning: ", message, null);
-        public static void LogWarning(object message, Object context) => Write("Warning: ", message, context);
         public static void LogError(object message) => Write("Error: ", message, null);
         public static void LogError(object message, Object context) => Write("Error: ", message, context);
         public static void LogException(Exception exception) => Write("Exception: ", exception, null);
@@ -396,7 +392,6 @@ namespace UnityEngine.SceneManagement
         public int handle { get; }
         internal Scene(int handle) { this.handle = handle; }
         public string name => names.TryGetValue(handle, out var n) ? n : null;
-        public bool IsValid() => names.ContainsKey(handle);
         public GameObject[] GetRootGameObjects()
         {
             int h = handle;
@@ -405,8 +400,6 @@ namespace UnityEngine.SceneManagement
         public bool Equals(Scene other) => handle == other.handle;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => handle;
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         internal static void Clear()
         {
             names.Clear(); names[1] = "DontDestroyOnLoad"; names[2] = "Game";

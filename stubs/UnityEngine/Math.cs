@@ -9,23 +9,9 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new(0, 0);
-        public static Vector2 one => new(1, 1);
-        public static Vector2 up => new(0, 1);
-        public static Vector2 right => new(1, 0);
-        public float sqrMagnitude => x * x + y * y;
-        public float magnitude => (float)SMath.Sqrt(sqrMagnitude);
-        public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
-        public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
         public bool Equals(Vector2 o) => x.Equals(o.x) && y.Equals(o.y);
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
         public override int GetHashCode() => System.HashCode.Combine(x, y);
@@ -36,7 +22,6 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0; }
         public static Vector3 zero => new(0, 0, 0);
         public static Vector3 one => new(1, 1, 1);
         public static Vector3 up => new(0, 1, 0);
@@ -57,7 +42,6 @@ namespace UnityEngine
         public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > 1e-5f ? v / m : zero; }
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-        public static Vector3 Project(Vector3 v, Vector3 n) { float s = Dot(n, n); return s < Mathf.Epsilon ? zero : n * (Dot(v, n) / s); }
         public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) { float s = Dot(n, n); return s < Mathf.Epsilon ? v : v - n * (Dot(v, n) / s); }
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
@@ -87,7 +71,6 @@ namespace UnityEngine
         }
         public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) => Angle(from, to) * Mathf.Sign(Dot(axis, Cross(from, to)));
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Min(Vector3 a, Vector3 b) => new(SMath.Min(a.x, b.x), SMath.Min(a.y, b.y), SMath.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(SMath.Max(a.x, b.x), SMath.Max(a.y, b.y), SMath.Max(a.z, b.z));
@@ -110,7 +93,6 @@ namespace UnityEngine
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
-        public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
         public bool Equals(Vector4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
         public override bool Equals(object o) => o is Vector4 v && Equals(v);
         public override int GetHashCode() => System.HashCode.Combine(x, y, z, w);
@@ -131,18 +113,6 @@ namespace UnityEngine
         // Unity order: Z first, then X, then Y.
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                float m12 = 2 * (y * z - w * x), m02 = 2 * (x * z + w * y), m22 = 1 - 2 * (x * x + y * y), m10 = 2 * (x * y + w * z), m11 = 1 - 2 * (x * x + z * z);
-                float ex = (float)SMath.Asin(Mathf.Clamp(-m12, -1, 1)), ey, ez;
-                if (SMath.Abs(m12) < 0.99999f) { ey = (float)SMath.Atan2(m02, m22); ez = (float)SMath.Atan2(m10, m11); }
-                else { ey = (float)SMath.Atan2(-2 * (x * z - w * y), 1 - 2 * (y * y + z * z)); ez = 0; }
-                return new(Mathf.Repeat(ex * Mathf.Rad2Deg, 360), Mathf.Repeat(ey * Mathf.Rad2Deg, 360), Mathf.Repeat(ez * Mathf.Rad2Deg, 360));
-            }
-            set => this = Euler(value);
-        }
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
@@ -188,7 +158,6 @@ namespace UnityEngine
         {
             get { float m = (float)SMath.Sqrt(Dot(this, this)); return m < Mathf.Epsilon ? identity : new(x / m, y / m, z / m, w / m); }
         }
-        public void Normalize() => this = normalized;
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {
@@ -198,11 +167,6 @@ namespace UnityEngine
             if (d > 0.9995f) { wa = 1 - t; wb = t; }
             else { float th = (float)SMath.Acos(d), s = (float)SMath.Sin(th); wa = (float)SMath.Sin((1 - t) * th) / s; wb = (float)SMath.Sin(t * th) / s; }
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb).normalized;
-        }
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t); if (Dot(a, b) < 0) b = new(-b.x, -b.y, -b.z, -b.w);
-            return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
         }
         public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegrees)
         {
@@ -237,7 +201,6 @@ namespace UnityEngine
     public struct Matrix4x4
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
-        public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
         float[] ToArray() => new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
         static Matrix4x4 FromArray(float[] a) => new()
         {
@@ -264,13 +227,6 @@ namespace UnityEngine
                 return FromArray(new[] { i.M11, i.M12, i.M13, i.M14, i.M21, i.M22, i.M23, i.M24, i.M31, i.M32, i.M33, i.M34, i.M41, i.M42, i.M43, i.M44 });
             }
         }
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33; Vector3 r = MultiplyPoint3x4(p);
-            return w == 0 || w == 1 ? r : r / w;
-        }
-        public Vector3 MultiplyVector(Vector3 v) => new(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
     }
 
     public struct Color : System.IEquatable<Color>
@@ -282,16 +238,9 @@ namespace UnityEngine
         public static Color black => new(0, 0, 0, 1);
         public static Color red => new(1, 0, 0, 1);
         public static Color green => new(0, 1, 0, 1);
-        public static Color blue => new(0, 0, 1, 1);
-        public static Color yellow => new(1, 0.92156863f, 0.015686275f, 1);
         public static Color gray => new(0.5f, 0.5f, 0.5f, 1);
-        public static Color clear => new(0, 0, 0, 0);
         public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t); }
         public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
-        public static Color operator *(float d, Color c) => c * d;
-        public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-        public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-        public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
         public bool Equals(Color o) => r.Equals(o.r) && g.Equals(o.g) && b.Equals(o.b) && a.Equals(o.a);
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => System.HashCode.Combine(r, g, b, a);
@@ -300,24 +249,19 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float PI = (float)SMath.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity;
+        public const float PI = (float)SMath.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Infinity = float.PositiveInfinity;
         public static readonly float Epsilon = float.Epsilon;
         public static float Sin(float f) => (float)SMath.Sin(f);
         public static float Cos(float f) => (float)SMath.Cos(f);
         public static float Tan(float f) => (float)SMath.Tan(f);
         public static float Asin(float f) => (float)SMath.Asin(f);
-        public static float Acos(float f) => (float)SMath.Acos(f);
-        public static float Atan(float f) => (float)SMath.Atan(f);
         public static float Atan2(float y, float x) => (float)SMath.Atan2(y, x);
         public static float Sqrt(float f) => (float)SMath.Sqrt(f);
         public static float Exp(float f) => (float)SMath.Exp(f);
-        public static float Log(float f) => (float)SMath.Log(f);
         public static float Pow(float f, float p) => (float)SMath.Pow(f, p);
         public static float Abs(float f) => SMath.Abs(f);
-        public static int Abs(int f) => SMath.Abs(f);
         public static float Sign(float f) => f >= 0 ? 1 : -1;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
@@ -326,19 +270,14 @@ namespace UnityEngine
         public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2 * t * t * t + 3 * t * t; return to * t + from * (1 - t); }
         public static float MoveTowards(float cur, float target, float maxDelta) => Abs(target - cur) <= maxDelta ? target : cur + Sign(target - cur) * maxDelta;
         public static float Repeat(float t, float length) => Clamp(t - (float)SMath.Floor(t / length) * length, 0, length);
-        public static float DeltaAngle(float cur, float target) { float d = Repeat(target - cur, 360); return d > 180 ? d - 360 : d; }
         public static bool Approximately(float a, float b) => Abs(b - a) < SMath.Max(1e-6f * SMath.Max(Abs(a), Abs(b)), Epsilon * 8);
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Min(params float[] v) { if (v.Length == 0) return 0; float m = v[0]; foreach (var f in v) if (f < m) m = f; return m; }
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
-        public static float Max(params float[] v) { if (v.Length == 0) return 0; float m = v[0]; foreach (var f in v) if (f > m) m = f; return m; }
         public static float Round(float f) => (float)SMath.Round(f, System.MidpointRounding.ToEven);
-        public static float Floor(float f) => (float)SMath.Floor(f);
-        public static float Ceil(float f) => (float)SMath.Ceiling(f);
         public static int RoundToInt(float f) => (int)SMath.Round(f, System.MidpointRounding.ToEven);
-        public static int FloorToInt(float f) => (int)SMath.Floor(f);
         public static int CeilToInt(float f) => (int)SMath.Ceiling(f);
 
         // Gradient (Perlin) noise mapped to [0, 1].
@@ -372,8 +311,6 @@ namespace UnityEngine
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
         public Vector3 size { get => extents * 2; set => extents = value * 0.5f; }
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
         public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
 
@@ -397,8 +334,6 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random rng = new();
-        public static void InitState(int seed) => rng = new System.Random(seed);
-        public static float value => (float)rng.NextDouble();
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
         public static float Range(float min, float max) => min + (max - min) * (float)rng.NextDouble();
     }

@@ -94,7 +94,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override bool LocalBox(out Vector3 c, out Vector3 s)
         {
             c = sharedMesh ? sharedMesh.bounds.center : Vector3.zero; s = sharedMesh ? sharedMesh.bounds.size : Vector3.zero;

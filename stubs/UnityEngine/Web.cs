@@ -9,7 +9,6 @@ namespace UnityEngine.Networking
     public class UploadHandler : System.IDisposable
     {
         internal byte[] bytes;
-        public byte[] data => bytes;
         public string contentType { get; set; } = "application/octet-stream";
         public void Dispose() { }
     }
@@ -22,7 +21,6 @@ namespace UnityEngine.Networking
     public class DownloadHandler : System.IDisposable
     {
         internal byte[] bytes;
-        public byte[] data => bytes;
         public string text => bytes == null ? "" : System.Text.Encoding.UTF8.GetString(bytes);
         public void Dispose() { }
     }
@@ -35,12 +33,11 @@ namespace UnityEngine.Networking
         internal volatile bool done;
         public UnityWebRequest webRequest { get; internal set; }
         public bool isDone => done;
-        public float progress => done ? 1 : 0;
     }
 
     public class UnityWebRequest : System.IDisposable
     {
-        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbDELETE = "DELETE", kHttpVerbHEAD = "HEAD";
+        public const string kHttpVerbPOST = "POST";
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
         static readonly HttpClient client = new(new SocketsHttpHandler { UseProxy = false }) { Timeout = Timeout.InfiniteTimeSpan };
