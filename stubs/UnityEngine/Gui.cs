@@ -42,7 +42,7 @@ namespace UnityEngine
         internal static void Reset() { color = Color.white; enabled = true; }
         public static void Label(Rect position, string text) => UnityStandIn.ScreenRecord.Label(text);
         public static void Label(Rect position, string text, GUIStyle style) => UnityStandIn.ScreenRecord.Label(text);
-        public static void DrawTexture(Rect position, Texture image) { }
+        public static void DrawTexture(Rect position, Texture image) => UnityStandIn.ScreenRecord.Texture(position.width);
         public static void Box(Rect position, GUIContent content) => UnityStandIn.ScreenRecord.Other(content?.text);
         public static bool Button(Rect position, string text) => UnityStandIn.ScreenRecord.Button(text);
     }
@@ -108,6 +108,9 @@ namespace UnityStandIn
         internal static void Label(string text) { lock (gate) { Add(text); lastLabel = text ?? ""; } }
 
         internal static void Other(string text) { lock (gate) { Add(text); lastLabel = null; } }
+
+        // A drawn texture (a bar, a frame) shows as its width, so a bar's length can be read off the screen.
+        internal static void Texture(float width) { lock (gate) Add($"[texture {width:0} px]"); }
 
         // A disabled control takes the click (as a real click on it would) but does not fire.
         internal static bool Button(string text)
