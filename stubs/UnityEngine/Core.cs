@@ -39,7 +39,7 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>() where T : Object => (T)FindFirstObjectByType(typeof(T));
         public static Object FindFirstObjectByType(Type type)
         {
-            foreach (var go in Engine.Objects.ToArray())
+            foreach (var go in Engine.Objects)
                 if (go.IsLive && go.activeInHierarchy)
                 {
                     if (type.IsInstanceOfType(go)) return go;
@@ -102,7 +102,7 @@ namespace UnityEngine
             {
                 if (!includeInactive && !t.gameObject.activeInHierarchy) return;
                 foreach (var c in t.gameObject.components) if (!c.destroyed && c is T x) list.Add(x);
-                foreach (var child in t.children.ToArray()) Walk(child);
+                foreach (var child in t.children) Walk(child);
             }
             Walk(transform);
             return list.ToArray();
@@ -165,7 +165,7 @@ namespace UnityEngine
     public sealed class Coroutine
     {
         internal MonoBehaviour owner;
-        internal readonly Stack<IEnumerator> stack = new();
+        internal IEnumerator routine;
         internal object wait;
         internal int frame;
         internal bool done;

@@ -176,7 +176,7 @@ namespace UnityStandIn
                     Collect(go.transform);
                     foreach (var g in all)
                         foreach (var c in g.components.ToArray())
-                            if (c is MonoBehaviour m && !m.destroyed) { Deactivate(m); if (m.awoken) { m.awoken = false; Send(m, "OnDestroy"); } }
+                            if (c is MonoBehaviour m && !m.destroyed) Destroying(m);
                     foreach (var g in all)
                     {
                         foreach (var c in g.components) Remove(c);
@@ -190,7 +190,7 @@ namespace UnityStandIn
                     Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
                     break;
                 case Component comp:
-                    if (comp is MonoBehaviour mb) { Deactivate(mb); if (mb.awoken) { mb.awoken = false; Send(mb, "OnDestroy"); } }
+                    if (comp is MonoBehaviour mb) Destroying(mb);
                     Remove(comp);
                     comp.gameObject.components.Remove(comp);
                     break;
@@ -198,6 +198,12 @@ namespace UnityStandIn
                     o.destroyed = true;
                     break;
             }
+        }
+
+        static void Destroying(MonoBehaviour m)
+        {
+            Deactivate(m);
+            if (m.awoken) { m.awoken = false; Send(m, "OnDestroy"); }
         }
 
         static void Remove(Component c)
@@ -216,8 +222,7 @@ namespace UnityStandIn
                 Debug.LogError($"Coroutine couldn't be started because the the game object '{owner.name}' is inactive!", owner);
                 return null;
             }
-            var c = new Coroutine { owner = owner };
-            c.stack.Push(routine);
+            var c = new Coroutine { owner = owner, routine = routine };
             coroutines.Add(c);
             Step(c);
             return c;
@@ -227,40 +232,22 @@ namespace UnityStandIn
 
         static void Step(Coroutine c)
         {
-            while (!c.done)
-            {
-                if (c.owner.destroyed) { c.done = true; return; }
-                var top = c.stack.Peek();
-                bool more;
-                try { more = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e, c.owner); c.done = true; return; }
-                if (!more) { c.stack.Pop(); if (c.stack.Count == 0) c.done = true; continue; }
-                if (top.Current is IEnumerator nested) { c.stack.Push(nested); continue; }
-                c.wait = top.Current;
-                c.frame = Time.frameCount;
-                return;
-            }
+            if (c.owner.destroyed) { c.done = true; return; }
+            bool more;
+            try { more = c.routine.MoveNext(); }
+            catch (Exception e) { Debug.LogException(e, c.owner); c.done = true; return; }
+            if (!more) { c.done = true; return; }
+            c.wait = c.routine.Current;
+            c.frame = Time.frameCount;
         }
 
-        static bool Ready(Coroutine c)
-        {
-            switch (c.wait)
-            {
-                case null: return c.frame < Time.frameCount;
-                case Coroutine other: return other.done;
-            }
-            var t = c.wait.GetType();
-            var p = t.GetProperty("isDone", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (p != null && p.PropertyType == typeof(bool)) return (bool)p.GetValue(c.wait);
-            var f = t.GetField("isDone", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (f != null && f.FieldType == typeof(bool)) return (bool)f.GetValue(c.wait);
-            return c.frame < Time.frameCount;
-        }
+        // A coroutine waits one frame (`yield return null`) or for a web request's operation.
+        static bool Ready(Coroutine c) => c.wait is UnityEngine.Networking.UnityWebRequestAsyncOperation op ? op.isDone : c.frame < Time.frameCount;
 
         static void ResumeCoroutines()
         {
             foreach (var c in coroutines.ToArray())
-                if (!c.done && Ready(c)) { c.wait = null; Step(c); }
+                if (!c.done && Ready(c)) Step(c);
             coroutines.RemoveAll(c => c.done);
         }
 
@@ -283,8 +270,7 @@ namespace UnityStandIn
         static void Phase(string message)
         {
             foreach (var m in behaviours.ToArray())
-                if (m.started && m.enabledCalled && !m.destroyed && Message(m.GetType(), message) != null)
-                    Send(m, message);
+                if (m.started && m.enabledCalled && !m.destroyed) Send(m, message);
         }
 
         internal static void Frame(float dt)

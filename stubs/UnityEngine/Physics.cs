@@ -200,7 +200,7 @@ namespace UnityEngine
             if ((layerMask & 1) == 0 || direction.sqrMagnitude < 1e-12f) return hits;
             Vector3 d = direction.normalized;
             bool triggers = query == QueryTriggerInteraction.Collide || query == QueryTriggerInteraction.UseGlobal && Physics.queriesHitTriggers;
-            foreach (var col in Engine.Colliders.ToArray())
+            foreach (var col in Engine.Colliders)
             {
                 if (!col || !col.enabled || (col.isTrigger && !triggers) || !col.gameObject.IsLive || !col.gameObject.activeInHierarchy) continue;
                 if (col.Cast(origin, d, radius, out float t, out var n) && t <= maxDistance)
@@ -309,37 +309,35 @@ namespace UnityEngine
 
         Vector3 Measure(out Vector3 inertia)
         {
-            bool any = false;
-            Vector3 min = Vector3.zero, max = Vector3.zero;
+            var corners = Corners();
+            if (corners.Count == 0) { inertia = Vector3.one; return Vector3.zero; }
             Quaternion inv = Quaternion.Inverse(transform.rotation);
-            foreach (var col in GetComponentsInChildren<Collider>())
-            {
-                if (!col.enabled || col.isTrigger || col.attachedRigidbody != this || !col.LocalBox(out var c, out var s)) continue;
-                for (int k = 0; k < 8; k++)
-                {
-                    var corner = inv * (col.transform.TransformPoint(c + Vector3.Scale(s * 0.5f, new Vector3((k & 1) * 2 - 1, (k & 2) - 1, (k & 4) / 2 - 1))) - transform.position);
-                    if (!any) { min = max = corner; any = true; }
-                    min = Vector3.Min(min, corner); max = Vector3.Max(max, corner);
-                }
-            }
-            if (!any) { inertia = Vector3.one; return Vector3.zero; }
+            Vector3 min = inv * (corners[0] - transform.position), max = min;
+            foreach (var p in corners) { var corner = inv * (p - transform.position); min = Vector3.Min(min, corner); max = Vector3.Max(max, corner); }
             Vector3 z = max - min;
             inertia = new Vector3(z.y * z.y + z.z * z.z, z.x * z.x + z.z * z.z, z.x * z.x + z.y * z.y) * (mass / 12f);
             return (min + max) * 0.5f;
+        }
+
+        // World corners of the boxes of this body's own solid colliders.
+        List<Vector3> Corners()
+        {
+            var corners = new List<Vector3>();
+            foreach (var col in GetComponentsInChildren<Collider>())
+                if (col.enabled && !col.isTrigger && col.attachedRigidbody == this && col.LocalBox(out var c, out var s))
+                    for (int k = 0; k < 8; k++) corners.Add(col.transform.TransformPoint(c + Vector3.Scale(s * 0.5f, new Vector3((k & 1) * 2 - 1, (k & 2) - 1, (k & 4) / 2 - 1))));
+            return corners;
         }
 
         // Point contacts: corners of this body's colliders inside static or kinematic colliders outside its hierarchy.
         List<(Vector3 p, Vector3 n, float depth)> Contacts()
         {
             var list = new List<(Vector3, Vector3, float)>();
-            var corners = new List<Vector3>();
-            foreach (var col in GetComponentsInChildren<Collider>())
-                if (col.enabled && !col.isTrigger && col.attachedRigidbody == this && col.LocalBox(out var c, out var s))
-                    for (int k = 0; k < 8; k++) corners.Add(col.transform.TransformPoint(c + Vector3.Scale(s * 0.5f, new Vector3((k & 1) * 2 - 1, (k & 2) - 1, (k & 4) / 2 - 1))));
+            var corners = Corners();
             if (corners.Count == 0) return list;
             Vector3 centre = transform.position;
             float reach = corners.Max(p => (p - centre).magnitude);
-            foreach (var o in Engine.Colliders.ToArray())
+            foreach (var o in Engine.Colliders)
             {
                 if (!o || !o.enabled || o.isTrigger || o is CharacterController || !o.gameObject.IsLive || !o.gameObject.activeInHierarchy || !o.Near(centre, reach)) continue;
                 var owner = o.attachedRigidbody;

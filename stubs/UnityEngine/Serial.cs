@@ -31,7 +31,7 @@ namespace UnityStandIn
                 foreach (var f in x.GetFields(All))
                 {
                     if (f.IsStatic || f.IsInitOnly || f.IsLiteral || f.IsNotSerialized) continue;
-                    bool reference = f.IsDefined(typeof(SerializeReference));
+                    bool reference = IsReference(f);
                     if (!(f.IsPublic || reference || f.IsDefined(typeof(SerializeField)))) continue;
                     if (reference || CanSerialize(f.FieldType)) list.Add(f);
                 }
