@@ -30,7 +30,7 @@ namespace Unity.Netcode
 
     public class NetworkSpawnManager
     {
-        public readonly HashSet<NetworkObject> SpawnedObjectsList = new HashSet<NetworkObject>();
+        public Dictionary<ulong, NetworkObject>.ValueCollection SpawnedObjectsList => SpawnedObjects.Values;
         internal readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new Dictionary<ulong, NetworkObject>();
     }
 
@@ -96,7 +96,7 @@ namespace Unity.Netcode
         private static uint Hash(string name)
         {
             uint h = 2166136261;
-            foreach (char c in name.Replace("(Clone)", "").Trim()) h = (h ^ c) * 16777619;
+            foreach (char c in name) h = (h ^ c) * 16777619;
             return h == 0 ? 1 : h;
         }
 
@@ -166,10 +166,9 @@ namespace Unity.Netcode
             LocalClient.ClientId = ServerClientId;
             clientIds = 0;
             nextTick = 0;
-            if (!Active.Contains(this)) Active.Add(this);
         }
 
-        public void Shutdown(bool discardMessageQueue = false)
+        public void Shutdown()
         {
             if (!IsListening || ShutdownInProgress) return;
             ShutdownInProgress = true;
@@ -336,10 +335,8 @@ namespace Unity.Netcode
         internal void SpawnLocal(NetworkObject item, ulong id, ulong owner, bool player)
         {
             if (item.IsSpawned) return;
-            if (item.GlobalObjectIdHash == 0) item.GlobalObjectIdHash = Hash(item.name);
             item.Prepare(this, id, owner, player);
             item.IsSpawned = true;
-            SpawnManager.SpawnedObjectsList.Add(item);
             SpawnManager.SpawnedObjects[id] = item;
             if (player && owner == LocalClientId && !IsServer) LocalClient.PlayerObject = item;
             if (IsServer) Broadcast(SpawnFrame(item));
@@ -377,7 +374,6 @@ namespace Unity.Netcode
                 catch (Exception e) { Debug.LogError(e.ToString()); }
             }
             item.IsSpawned = false;
-            SpawnManager.SpawnedObjectsList.Remove(item);
             SpawnManager.SpawnedObjects.Remove(item.NetworkObjectId);
             if (LocalClient.PlayerObject == item) LocalClient.PlayerObject = null;
             if (IsServer) Broadcast(Frame(Msg.Despawn, w => w.Write(item.NetworkObjectId)));
@@ -413,8 +409,8 @@ namespace Unity.Netcode
                 else server?.Send(RpcFrame(b, rpc, args));
                 return;
             }
-            bool local = to == SendTo.Everyone || (to == SendTo.Server && IsServer) || (to == SendTo.Owner && owner == LocalClientId)
-                         || (to == SendTo.NotOwner && owner != LocalClientId) || (!IsServer && (to == SendTo.NotServer || to == SendTo.ClientsAndHost));
+            bool local = to == SendTo.Server || (to == SendTo.Owner && owner == LocalClientId)
+                         || (to == SendTo.NotOwner && owner != LocalClientId) || (to == SendTo.NotServer && !IsServer);
             if (IsServer)
             {
                 byte[] frame = null;
@@ -436,8 +432,7 @@ namespace Unity.Netcode
             NetworkBehaviour b = item.Behaviours[index];
             RpcMethod rpc = RpcMethod.Find(b.GetType(), name);
             if (rpc == null) return;
-            if (IsServer && (rpc.Attribute.Target != SendTo.Server && rpc.Attribute.Target != SendTo.Everyone
-                             || rpc.Attribute.RequireOwnership && item.OwnerClientId != sender))
+            if (IsServer && (rpc.Attribute.Target != SendTo.Server || rpc.Attribute.RequireOwnership && item.OwnerClientId != sender))
             {
                 Debug.LogWarning("Dropped " + name + " from client " + sender + " (not its owner or not a server RPC)");
                 return;

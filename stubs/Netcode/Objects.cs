@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public enum SendTo { Owner, NotOwner, Server, NotServer, Everyone, ClientsAndHost }
+    public enum SendTo { Owner, NotOwner, Server, NotServer }
     public enum RpcDelivery { Reliable, Unreliable }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -28,7 +28,7 @@ namespace Unity.Netcode
         internal NetworkBehaviour[] Behaviours = Array.Empty<NetworkBehaviour>();
 
         // Server: spawns this instance of a registered prefab on every peer, owned by (and the player object of) clientId.
-        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false)
+        public void SpawnAsPlayerObject(ulong clientId)
         {
             NetworkManager manager = NetworkManager.Active.Find(m => m && m.IsServer);
             if (!manager) { Debug.LogError("SpawnAsPlayerObject needs a listening server"); return; }

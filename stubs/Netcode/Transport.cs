@@ -25,7 +25,7 @@ namespace Unity.Netcode
         public Link(ulong id, TcpClient tcp) { Id = id; this.tcp = tcp; tcp.NoDelay = true; tcp.SendTimeout = 5000; stream = tcp.GetStream(); }
 
         // Starts reading; call once the link is registered where the manager looks for it.
-        public Link Start(ConcurrentQueue<(Link, byte[])> inbox)
+        public void Start(ConcurrentQueue<(Link, byte[])> inbox)
         {
             new Thread(() =>
             {
@@ -45,7 +45,6 @@ namespace Unity.Netcode
                 catch (Exception) { }
                 inbox.Enqueue((this, null));
             }) { IsBackground = true, Name = "Netcode link " + Id }.Start();
-            return this;
         }
 
         public void Send(byte[] frame)

@@ -7,7 +7,7 @@ namespace NomadPlayer
 {
     public static class GameScene
     {
-        public const string Name = "Game", ServerScene = "RangerServer";
+        public const string Name = "Game";
 
         /// <summary>Composes the game scene. Every root is built inactive and wired, then activated
         /// (Awake/OnEnable run on activation, as on a scene load). Returns the playground.</summary>

@@ -18,13 +18,9 @@ static class Weaver
         string path = Path.GetFullPath(args[0]), pdb = Path.ChangeExtension(path, ".pdb");
         var resolver = new DefaultAssemblyResolver();
         resolver.AddSearchDirectory(Path.GetDirectoryName(path));
-        foreach (string dir in args.Skip(1).Where(Directory.Exists).Distinct()) resolver.AddSearchDirectory(dir);
+        foreach (string dir in args.Skip(1)) resolver.AddSearchDirectory(dir);
         bool symbols = File.Exists(pdb);
-        var read = new ReaderParameters { InMemory = true, AssemblyResolver = resolver, ReadSymbols = symbols };
-        AssemblyDefinition assembly;
-        try { assembly = AssemblyDefinition.ReadAssembly(path, read); }
-        catch (Exception) when (symbols) { symbols = read.ReadSymbols = false; assembly = AssemblyDefinition.ReadAssembly(path, read); }
-        using (assembly)
+        using (var assembly = AssemblyDefinition.ReadAssembly(path, new ReaderParameters { InMemory = true, AssemblyResolver = resolver, ReadSymbols = symbols }))
         {
             ModuleDefinition module = assembly.MainModule;
             int woven = 0;
@@ -46,17 +42,13 @@ static class Weaver
         return 0;
     }
 
-    // The NetworkBehaviour reference at the root of the type's base chain (types of this module are followed by definition).
+    // The NetworkBehaviour reference in the type's base chain, or null.
     static TypeReference BehaviourBase(TypeDefinition type)
     {
         for (TypeReference b = type.BaseType; b != null;)
         {
             if (b.FullName == Behaviour) return b;
-            if (b is TypeDefinition def) { b = def.BaseType; continue; }
-            TypeDefinition resolved = null;
-            try { resolved = b.Resolve(); } catch (AssemblyResolutionException) { }
-            if (resolved == null) return null;
-            b = resolved.BaseType == null ? null : resolved.BaseType.FullName == Behaviour ? b.Module.ImportReference(resolved.BaseType) : resolved.BaseType;
+            try { b = b.Resolve()?.BaseType; } catch (AssemblyResolutionException) { return null; }
         }
         return null;
     }

@@ -24,9 +24,9 @@ namespace Unity.Pipeline.Commands
 
         internal CommandHost(TextReader input, TextWriter output, TextWriter error, CancellationToken cancellationToken)
         {
-            m_Input = input ?? throw new ArgumentNullException(nameof(input));
-            m_Output = output ?? throw new ArgumentNullException(nameof(output));
-            m_Error = error ?? throw new ArgumentNullException(nameof(error));
+            m_Input = input;
+            m_Output = output;
+            m_Error = error;
             CancellationToken = cancellationToken;
         }
 
