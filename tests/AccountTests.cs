@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using NomadGame.Multiplayer;
 using Newtonsoft.Json;
@@ -16,10 +15,7 @@ public class AccountTests
     public void RegistersLogsInAndConsumesTicketsOnce()
     {
         string store = Path.Combine(Path.GetTempPath(), "nomad-accounts-" + Guid.NewGuid().ToString("N"), "accounts.json");
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = Nomad.Tests.NetworkTests.FreePort();
         using var server = new RangerAccountServer(store);
         server.Start(port);
         using var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port + "/auth/") };

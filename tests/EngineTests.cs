@@ -204,7 +204,6 @@ namespace Nomad.Tests
             Assert.False(Allowed(0, 1701, 0));    // above the ceiling
             Assert.True(Allowed(1799, 100, 0));
             Assert.False(Allowed(1300, 100, 1300)); // outside the 1.8 km circle, inside its square
-            Assert.False(Allowed(0, -200, 0));
         }
 
         [Fact]

@@ -49,7 +49,7 @@ namespace Nomad.Tests
             Environment.SetEnvironmentVariable("RANGER_ACCOUNT_STORE", null);
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -76,11 +76,10 @@ namespace Nomad.Tests
         {
             using var http = new HttpClient();
             string body = JsonConvert.SerializeObject(new { name, password = Password });
-            var reply = JsonConvert.DeserializeObject<RangerAccountServer.Reply>(http.PostAsync("http://127.0.0.1:" + authPort + "/auth/register",
+            RangerAccountServer.Reply Post(string route) => JsonConvert.DeserializeObject<RangerAccountServer.Reply>(http.PostAsync("http://127.0.0.1:" + authPort + "/auth/" + route,
                 new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
-            if (reply?.ok != true)
-                reply = JsonConvert.DeserializeObject<RangerAccountServer.Reply>(http.PostAsync("http://127.0.0.1:" + authPort + "/auth/login",
-                    new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            var reply = Post("register");
+            if (reply?.ok != true) reply = Post("login");
             Assert.True(reply.ok, reply.error);
             return reply.ticket;
         }

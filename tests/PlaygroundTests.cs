@@ -19,7 +19,6 @@ namespace Nomad.Tests
         static NomadPlayground Begin(bool inSpace)
         {
             PlayerLoop.Reset();
-            foreach (var key in new[] { "w", "s", "t", "f", "space" }) InputState.Release(key);
             NomadPlayground game = NomadPlayer.GameScene.Compose();
             game.GetComponent<FleetHangar>().startInSpace = inSpace;
             Run(.5f);
