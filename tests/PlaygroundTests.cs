@@ -1,5 +1,6 @@
 // NomadPlayground, the game's controller, driven frame by frame on the engine stand-in in the player's game scene.
 using System.Linq;
+using System.Reflection;
 using NomadGame;
 using NomadGame.Fleet;
 using UnityEngine;
@@ -87,6 +88,52 @@ namespace Nomad.Tests
             Assert.InRange((flight.LandingPoint - center).magnitude, planet.radius - .5f, planet.radius + .5f);
             Assert.True(Vector3.Angle(flight.LandingNormal, up) < 5f);
             Assert.True((flight.Body.position - center).magnitude - planet.radius < height - 2f, "descends toward the ground");
+        }
+
+        static float GlowPower(NomadEngineGlow glow) =>
+            (float)typeof(NomadEngineGlow).GetField("previous", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(glow);
+
+        [Fact]
+        public void MainEngineGlowAndSpillLightFollowThrustAndTheManoeuvreJetsSitInTheEngineThroats()
+        {
+            NomadPlayground game = Begin(false);
+            NomadShipPhysics flight = game.flight;
+            NomadFlightEffects fx = Object.FindFirstObjectByType<NomadFlightEffects>();
+            int[] mains = Enumerable.Range(0, flight.thrusters.Length).Where(i => flight.thrusters[i].name.StartsWith("MAIN")).ToArray();
+            NomadEngineGlow[] glows = mains.Select(i => flight.thrusters[i].GetComponentInParent<NomadEngineGlow>()).ToArray();
+            Assert.Equal(2, glows.Where(g => g).Distinct().Count());
+            Assert.All(mains, i => Assert.NotNull(fx.engineLights[i]));
+
+            // The reverse, side and dorsal jets fire from the main engines' throats, where the hull's sockets are.
+            for (int i = 0; i < flight.thrusters.Length; i++)
+            {
+                Transform jet = flight.thrusters[i];
+                MeshRenderer throat = fx.maneuverThroats[i];
+                bool ported = jet.name.StartsWith("BRAKE") || jet.name.StartsWith("DORSAL") || (jet.name.StartsWith("SIDE") && jet.name.EndsWith("A"));
+                Assert.Equal(ported, (bool)throat);
+                if (ported) Assert.True(Vector3.Distance(jet.position, throat.transform.position) < .001f, jet.name);
+            }
+            int brake = System.Array.FindIndex(flight.thrusters, t => t.name == "BRAKE_SF");
+            Assert.True(Vector3.Distance(game.ship.InverseTransformPoint(flight.thrusters[brake].position), new Vector3(3f, 3.5f, 14.64f)) < .001f);
+            Assert.All(mains, i => Assert.Equal(0f, fx.engineLights[i].intensity));
+
+            InputState.Hold("space");
+            for (int frame = 0; frame < 300 && flight.Body.isKinematic; frame++) PlayerLoop.Frame(Step);
+            InputState.Hold("w");
+            Run(.4f);
+            InputState.Release("w");
+            Run(.6f);
+            InputState.Release("space");
+            Assert.False(flight.Body.isKinematic);
+            Assert.All(glows, g => Assert.InRange(GlowPower(g), .2f, 1f));
+            Assert.All(mains, i => Assert.True(fx.engineLights[i].intensity > 1f, "spill " + fx.engineLights[i].intensity));
+
+            InputState.Press("t");
+            for (int frame = 0; frame < 1500 && !flight.Body.isKinematic; frame++) PlayerLoop.Frame(Step);
+            Assert.True(flight.Body.isKinematic, "parked on the pad");
+            Run(1f);
+            Assert.All(glows, g => Assert.Equal(0f, GlowPower(g)));
+            Assert.All(mains, i => Assert.Equal(0f, fx.engineLights[i].intensity));
         }
 
         [Fact]
