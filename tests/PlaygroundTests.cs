@@ -27,6 +27,9 @@ namespace Nomad.Tests
             return game;
         }
 
+        static int[] MainEngines(NomadShipPhysics flight) =>
+            Enumerable.Range(0, flight.thrusters.Length).Where(i => flight.thrusters[i].name.StartsWith("MAIN")).ToArray();
+
         static void Place(NomadShipPhysics flight, Vector3 position, Quaternion rotation)
         {
             Rigidbody body = flight.Body;
@@ -43,7 +46,7 @@ namespace Nomad.Tests
             NomadShipPhysics flight = game.flight;
             Assert.True(game.Piloting);
             Assert.False(flight.Body.isKinematic);
-            int[] mains = Enumerable.Range(0, flight.thrusters.Length).Where(i => flight.thrusters[i].name.StartsWith("MAIN")).ToArray();
+            int[] mains = MainEngines(flight);
             Assert.NotEmpty(mains);
             float before = Vector3.Dot(flight.Body.linearVelocity, game.ship.forward);
 
@@ -99,7 +102,7 @@ namespace Nomad.Tests
             NomadPlayground game = Begin(false);
             NomadShipPhysics flight = game.flight;
             NomadFlightEffects fx = Object.FindFirstObjectByType<NomadFlightEffects>();
-            int[] mains = Enumerable.Range(0, flight.thrusters.Length).Where(i => flight.thrusters[i].name.StartsWith("MAIN")).ToArray();
+            int[] mains = MainEngines(flight);
             NomadEngineGlow[] glows = mains.Select(i => flight.thrusters[i].GetComponentInParent<NomadEngineGlow>()).ToArray();
             Assert.Equal(2, glows.Where(g => g).Distinct().Count());
             Assert.All(mains, i => Assert.NotNull(fx.engineLights[i]));
