@@ -205,9 +205,9 @@ namespace NomadGame.Multiplayer
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             }
-            catch (IOException) { }
-            catch (HttpListenerException) { }
-            catch (ObjectDisposedException) { }
+            catch (IOException) { context.Response.Abort(); }
+            catch (HttpListenerException) { context.Response.Abort(); }
+            catch (ObjectDisposedException) { context.Response.Abort(); }
         }
 
         public void Dispose()

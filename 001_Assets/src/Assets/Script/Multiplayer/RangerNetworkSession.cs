@@ -141,6 +141,7 @@ namespace NomadGame.Multiplayer
 
             transport.SetConnectionData("127.0.0.1", port, "0.0.0.0");
             bool started = Manager.StartServer();
+            if (!started) { accounts.Dispose(); accounts = null; }
             Message = started ? "Server UDP " + port : "Serverul nu a pornit";
             return started;
         }

@@ -232,13 +232,13 @@ namespace Unity.Pipeline.Commands
                 }
                 else if (arg != null && arg.Required)
                 {
-                    return $"missing required option '--{arg.Name}'";
+                    return $"missing required option '--{OptionName(parameter)}'";
                 }
                 else if (arg?.DefaultValue != null)
                 {
                     if (!TryConvert(arg.DefaultValue, type, out values[parameter.Position]))
                     {
-                        return $"invalid default value for '--{arg.Name}'";
+                        return $"invalid default value for '--{OptionName(parameter)}'";
                     }
                 }
                 else if (parameter.HasDefaultValue)
@@ -269,7 +269,7 @@ namespace Unity.Pipeline.Commands
         }
 
         private static string OptionName(ParameterInfo parameter) =>
-            parameter.GetCustomAttribute<CliArgAttribute>()?.Name ?? parameter.Name;
+            parameter.GetCustomAttribute<CliArgAttribute>()?.Name is { Length: > 0 } name ? name : parameter.Name;
 
         private static bool IsProvided(Type type) => type == typeof(CommandContext) || type == typeof(CancellationToken);
 
