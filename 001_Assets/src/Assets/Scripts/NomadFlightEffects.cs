@@ -44,11 +44,11 @@ namespace NomadGame {
                     if(nozzleGlow[i]) nozzleGlow[i].FitExhaust(exhaust[i],cores[i],sparks[i]);
                     if(maneuverThroats!=null&&i<maneuverThroats.Length&&maneuverThroats[i]) {
                         var throat=maneuverThroats[i];
-                        Vector3 mesh=throat.GetComponent<MeshFilter>().sharedMesh.bounds.extents;
+                        Vector3 extents=throat.GetComponent<MeshFilter>().sharedMesh.bounds.extents;
                         Matrix4x4 matrix=game.thrusters[i].worldToLocalMatrix*throat.localToWorldMatrix;
                         var radii=new Vector2(
-                            Mathf.Abs(matrix.m00)*mesh.x+Mathf.Abs(matrix.m01)*mesh.y+Mathf.Abs(matrix.m02)*mesh.z,
-                            Mathf.Abs(matrix.m10)*mesh.x+Mathf.Abs(matrix.m11)*mesh.y+Mathf.Abs(matrix.m12)*mesh.z);
+                            Mathf.Abs(matrix.m00)*extents.x+Mathf.Abs(matrix.m01)*extents.y+Mathf.Abs(matrix.m02)*extents.z,
+                            Mathf.Abs(matrix.m10)*extents.x+Mathf.Abs(matrix.m11)*extents.y+Mathf.Abs(matrix.m12)*extents.z);
                         maneuverRadii[i]=radii;
                         FitManeuverStream(exhaust[i],radii);
                         FitManeuverStream(cores[i],radii*0.55f);
@@ -82,7 +82,7 @@ namespace NomadGame {
                         exhaust[i],cores[i],sparks[i]);
                 } else {
                 Transform jet=game.jets[i];
-                Vector3 math=game.thrusters[i].lossyScale;
+                Vector3 scale=game.thrusters[i].lossyScale;
                 bool maneuver=maneuverRadii[i].x>0;
                 float radius=isMain?.7f:isLift?.56f:.22f;
                 if(game.nozzleRadii!=null&&i<game.nozzleRadii.Length&&game.nozzleRadii[i]>0)
@@ -91,10 +91,10 @@ namespace NomadGame {
                 // Keep 12 cm of meshed plume outside the nozzle, regardless
                 // of engine size.
                 length=isMain?5:isLift?3:1.1f;
-                jet.localPosition=Vector3.forward*(.12f/Mathf.Abs(math.z));
-                jet.localScale=new Vector3(radius/Mathf.Abs(math.x),
-                    radius/Mathf.Abs(math.y),
-                    Mathf.Max(.01f,p*length)/Mathf.Abs(math.z));
+                jet.localPosition=Vector3.forward*(.12f/Mathf.Abs(scale.z));
+                jet.localScale=new Vector3(radius/Mathf.Abs(scale.x),
+                    radius/Mathf.Abs(scale.y),
+                    Mathf.Max(.01f,p*length)/Mathf.Abs(scale.z));
                 if(maneuver) {
                     var radii=maneuverRadii[i];
                     jet.localPosition=Vector3.zero;
@@ -107,8 +107,7 @@ namespace NomadGame {
                 var emission=exhaust[i].emission;
                 emission.rateOverTime=p*(isMain?800:isLift?650:150);
                 var main=exhaust[i].main;
-                float mainSpeed=isMain?8+p*20:isLift?5+p*12:2+p*7;
-                main.startSpeed=mainSpeed*flicker;
+                main.startSpeed=(isMain?8+p*20:isLift?5+p*12:2+p*7)*flicker;
                 main.startLifetime=isMain?.12f+p*.16f:isLift?.09f+p*.13f:.055f+p*.075f;
                 if(cores!=null&&i<cores.Length&&cores[i]) {
                     var coreEmission=cores[i].emission;
@@ -175,8 +174,7 @@ namespace NomadGame {
                 new Color(.012f,.018f,.03f),night);
             if(music) {
                 desiredClip=Heat>.35f?alert:Time.time-flight.LastLandingTime<18?aftermath:exploration;
-                float volumeTarget=desiredClip==music.clip?.18f:0;
-                music.volume=Mathf.MoveTowards(music.volume,volumeTarget,Time.deltaTime*.2f);
+                music.volume=Mathf.MoveTowards(music.volume,desiredClip==music.clip?.18f:0,Time.deltaTime*.2f);
                 if(music.volume<.005f&&desiredClip!=music.clip) { music.clip=desiredClip; music.Play(); }
             }
         }

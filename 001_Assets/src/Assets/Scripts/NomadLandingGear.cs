@@ -65,12 +65,12 @@ namespace NomadGame {
             }
         }
         public float ClearanceAfterRotation(Vector3 pivot,Quaternion rotationChange,Vector3 normal) {
-            float arm=0;
+            float rise=0;
             foreach(var leg in legs) {
-                Vector3 party=leg.mount.TransformPoint(neutralSole)-pivot;
-                arm+=Vector3.Dot(rotationChange*party-party,normal);
+                Vector3 offset=leg.mount.TransformPoint(neutralSole)-pivot;
+                rise+=Vector3.Dot(rotationChange*offset-offset,normal);
             }
-            return GroundClearance*Vector3.Dot(transform.up,normal)+arm/legs.Length;
+            return GroundClearance*Vector3.Dot(transform.up,normal)+rise/legs.Length;
         }
         public bool ToggleManual(NomadShipPhysics flight) {
             bool up=!wantUp;
@@ -187,21 +187,19 @@ namespace NomadGame {
             leg.upper.localRotation=Quaternion.Euler(-42*travel,0,0);
             leg.rocker.localRotation=Quaternion.Euler(-20*travel-rockerPitch,0,0);
             leg.shoe.rotation=sole;
-            Vector3 axis=leg.ram.position-leg.cylinder.position;
-            Vector3 sideways=axis.normalized;
+            Vector3 axis=(leg.ram.position-leg.cylinder.position).normalized;
             Vector3 right=leg.mount.right;
             leg.cylinder.rotation=Quaternion.LookRotation(
-                sideways,Vector3.Cross(sideways,right));
+                axis,Vector3.Cross(axis,right));
             leg.ram.rotation=Quaternion.LookRotation(
-                -sideways,Vector3.Cross(-sideways,right));
+                -axis,Vector3.Cross(-axis,right));
         }
         static void UpdateMarkers(Leg leg,float travel) {
             if(!leg.markers) return;
             int emission=Shader.PropertyToID("_EmissionColor");
             if(leg.markerProperties==null) {
                 leg.markerProperties=new MaterialPropertyBlock();
-                var materials=leg.markers.sharedMaterials;
-                leg.markerColors=Array.ConvertAll(materials,
+                leg.markerColors=Array.ConvertAll(leg.markers.sharedMaterials,
                     m=>m.GetColor(emission));
                 leg.markerLevel=-1;
             }

@@ -68,9 +68,9 @@ namespace NomadGame
         {
             // Order along the track: the tip folds first, then the bed lifts
             // onto the hull — mirrored when the ramp is being unrolled.
-            float tip = Mathf.InverseLerp(0f, 0.51f, travel);
+            float tipFold = Mathf.InverseLerp(0f, 0.51f, travel);
             float bed = Mathf.InverseLerp(0.34f, 1f, travel);
-            this.tip.localRotation = Quaternion.Euler(Mathf.SmoothStep(0f, 180f, tip), 0f, 0f);
+            tip.localRotation = Quaternion.Euler(Mathf.SmoothStep(0f, 180f, tipFold), 0f, 0f);
             transform.localRotation = Quaternion.Euler(Mathf.SmoothStep(
                 groundAngle ?? openAngle, closedAngle, bed), 0f, 0f);
         }

@@ -244,8 +244,7 @@ namespace NomadGame
             if (heading.sqrMagnitude < .01f) heading = Vector3.Cross(transform.right, up);
             heading.Normalize();
             Vector3 downrange = Body.position + heading * Mathf.Clamp(clearance * 1.3f, 0f, 20f);
-            Vector3 probe = downrange + up * 3f;
-            if (ProbeGround(probe, up, 50f, out RaycastHit hit))
+            if (ProbeGround(downrange + up * 3f, up, 50f, out RaycastHit hit))
                 SetLandingPath(hit.point, hit.normal, heading);
             else if (NomadUniverse.Instance)
             {
@@ -289,7 +288,7 @@ namespace NomadGame
                 float turn = Vector3.SignedAngle(groundForward, desiredHeading, normal);
                 if (Mathf.Abs(turn) > 175f) turn = landingTurnSign * Mathf.Abs(turn);
                 else if (Mathf.Abs(turn) > 5f) landingTurnSign = Mathf.Sign(turn);
-                Vector3 ship = Quaternion.AngleAxis(Mathf.Clamp(turn, -65f, 65f), normal) * groundForward;
+                Vector3 steeredForward = Quaternion.AngleAxis(Mathf.Clamp(turn, -65f, 65f), normal) * groundForward;
 
                 float crosstrackRecovery = Mathf.Clamp(.8f + 1.35f * clearance, .8f, 16f);
                 target = overhead.normalized * Mathf.Min(crosstrackRecovery,
@@ -315,9 +314,9 @@ namespace NomadGame
                 float noseTrim = Mathf.Lerp(-wheelbaseAngle, 7.5f,
                     Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(4.2f, 9f, motionClearance)));
                 noseTrim *= Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(75f, 12f, headingError));
-                float roundTrim = -Mathf.Clamp(turn * .13f, -7f, 7f)
+                float rollTrim = -Mathf.Clamp(turn * .13f, -7f, 7f)
                     * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(2f, 6f, clearance));
-                attitude = Quaternion.LookRotation(ship, normal) * Quaternion.Euler(noseTrim, 0f, roundTrim);
+                attitude = Quaternion.LookRotation(steeredForward, normal) * Quaternion.Euler(noseTrim, 0f, rollTrim);
 
                 aligned = lateral < 1.25f && headingError < 6f;
             }
@@ -400,8 +399,7 @@ namespace NomadGame
             }
 
             float previous = BoardingDrop;
-            float movement = 0.18f * dt;
-            float next = Mathf.MoveTowards(previous, desired, movement);
+            float next = Mathf.MoveTowards(previous, desired, 0.18f * dt);
             Vector3 down = transform.up * (previous - next);
             if (next != previous) Body.MovePosition(Body.position + down);
             BoardingDrop = next;
@@ -475,9 +473,9 @@ namespace NomadGame
             {
                 // In an atmosphere vertical input follows the local planet up.
                 float forwardTarget = RequestedForwardSpeed;
-                Vector3 forward = environment.density > .01f ? up : transform.up;
+                Vector3 verticalAxis = environment.density > .01f ? up : transform.up;
                 float modeVertical = ApproachMode ? 6f : SpaceCoast ? (Boosting ? 36f : 22f) : verticalSpeed;
-                Vector3 demand = transform.forward * forwardTarget + forward * (verticalInput * modeVertical) + transform.right * (lateralInput * modeVertical);
+                Vector3 demand = transform.forward * forwardTarget + verticalAxis * (verticalInput * modeVertical) + transform.right * (lateralInput * modeVertical);
                 if (brake) demand = Vector3.zero;
                 float boost = SpaceCoast ? (Boosting ? 3.2f : 2.2f) : 1f;
                 float modeAcceleration = acceleration * boost;
@@ -529,7 +527,7 @@ namespace NomadGame
                 : 2f : 1f;
             Vector3 localForce = transform.InverseTransformDirection(accelerationTarget - environment.gravity) / axisScale;
             angularTarget /= axisScale;
-            bool navigation = localForce.sqrMagnitude < 1e-6f && angularTarget.sqrMagnitude < 1e-6f;
+            bool idle = localForce.sqrMagnitude < 1e-6f && angularTarget.sqrMagnitude < 1e-6f;
             System.Array.Clear(solution, 0, solution.Length);
             bool needsMainAcceleration = localForce.z > .01f;
 
@@ -539,7 +537,7 @@ namespace NomadGame
             residual[5] = angularTarget.z * AngularWeight;
             for (int i = 0; i < power.Length; i++)
                 for (int axis = 0; axis < 6; axis++) residual[axis] -= columns[i, axis] * solution[i];
-            for (int iteration = 0; !navigation && iteration < 256; iteration++)
+            for (int iteration = 0; !idle && iteration < 256; iteration++)
             {
                 if (needsMainAcceleration)
                 {
@@ -566,13 +564,13 @@ namespace NomadGame
                 for (int i = 0; i < power.Length; i++)
                 {
                     if (mainEngines[i]) continue;
-                    float numerator = 0f, regularization = .002f;
+                    float numerator = 0f, denominator = .002f;
                     for (int axis = 0; axis < 6; axis++)
                     {
                         numerator += columns[i, axis] * residual[axis];
-                        regularization += columns[i, axis] * columns[i, axis];
+                        denominator += columns[i, axis] * columns[i, axis];
                     }
-                    float next = Mathf.Clamp01(solution[i] + (numerator - .002f * solution[i]) / regularization);
+                    float next = Mathf.Clamp01(solution[i] + (numerator - .002f * solution[i]) / denominator);
                     float delta = next - solution[i];
                     solution[i] = next;
                     for (int axis = 0; axis < 6; axis++) residual[axis] -= columns[i, axis] * delta;

@@ -82,9 +82,9 @@ namespace NomadGame
             if (properties == null) properties = new MaterialPropertyBlock();
 
             var rig = game.cameraRig;
-            var camera = game.view.transform.position;
-            bool jumped = (camera - lastCameraPosition).sqrMagnitude > 250f * 250f;
-            lastCameraPosition = camera;
+            var cameraPosition = game.view.transform.position;
+            bool jumped = (cameraPosition - lastCameraPosition).sqrMagnitude > 250f * 250f;
+            lastCameraPosition = cameraPosition;
             if (jumped)
             {
                 dust.Clear();

@@ -91,8 +91,7 @@ namespace NomadGame
             OriginY += offset.y;
             OriginZ += offset.z;
 
-            var scene = gameObject.scene;
-            var roots = scene.GetRootGameObjects();
+            var roots = gameObject.scene.GetRootGameObjects();
             var bodies = new List<Rigidbody>();
             var targets = new List<Vector3>();
 

@@ -125,15 +125,15 @@ namespace NomadGame
                     if (landingWeight > 0)
                     {
                         float altitude = Vector3.Dot(game.ship.position - landingPoint, landingNormal);
-                        float below = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(1, 13, altitude));
+                        float heightBlend = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(1, 13, altitude));
                         float levelAtGround = 1 - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.7f, 4, altitude));
                         Vector3 landingFocus = game.ship.position + landingNormal * (targetHeight * .48f - altitude * levelAtGround);
                         pos = Vector3.Lerp(pos, landingFocus, landingWeight);
-                        cameraPitch = Mathf.Lerp(cameraPitch, Mathf.Lerp(1.5f, 15, below), landingWeight);
+                        cameraPitch = Mathf.Lerp(cameraPitch, Mathf.Lerp(1.5f, 15, heightBlend), landingWeight);
                         cameraYaw = Mathf.LerpAngle(cameraYaw, landingYaw, landingWeight);
-                        float footprint = targetHeight * Mathf.Lerp(5.65f, 7.5f, below) * Mathf.Max(1, 1.65f / view.aspect);
+                        float footprint = targetHeight * Mathf.Lerp(5.65f, 7.5f, heightBlend) * Mathf.Max(1, 1.65f / view.aspect);
                         dist = Mathf.Lerp(dist, footprint, landingWeight);
-                        view.fieldOfView = Mathf.Lerp(defaultFov, Mathf.Lerp(42, 53, below), landingWeight);
+                        view.fieldOfView = Mathf.Lerp(defaultFov, Mathf.Lerp(42, 53, heightBlend), landingWeight);
                     }
                     rot = Quaternion.LookRotation(flatForward, surface) *
                           Quaternion.Euler(cameraPitch, cameraYaw, 0);

@@ -22,23 +22,23 @@ namespace NomadGame
         {
             slots.Clear(); previous = -1; visibleOutput = 0;
             block = new MaterialPropertyBlock();
-            foreach (MeshRenderer mesh in GetComponentsInChildren<MeshRenderer>(true))
+            foreach (MeshRenderer meshRenderer in GetComponentsInChildren<MeshRenderer>(true))
             {
-                if (mesh.name.EndsWith(" throat", System.StringComparison.Ordinal)) { SetManeuverGlow(mesh, 0, block); continue; }
-                Material[] materials = mesh.sharedMaterials;
+                if (meshRenderer.name.EndsWith(" throat", System.StringComparison.Ordinal)) { SetManeuverGlow(meshRenderer, 0, block); continue; }
+                Material[] materials = meshRenderer.sharedMaterials;
                 for (int i = 0; i < materials.Length; i++)
                 {
                     Material material = materials[i];
                     if (!material || poweredMaterials == null || System.Array.IndexOf(poweredMaterials, material) < 0) continue;
-                    if (mesh.name == "Housing")
+                    if (meshRenderer.name == "Housing")
                     {
-                        mesh.GetPropertyBlock(block, i);
+                        meshRenderer.GetPropertyBlock(block, i);
                         block.SetColor(BaseColor, material.GetColor(BaseColor));
                         block.SetColor(EmissionColor, material.GetColor(EmissionColor) * .48f);
                         block.SetFloat(Smoothness, material.GetFloat(Smoothness));
-                        mesh.SetPropertyBlock(block, i);
+                        meshRenderer.SetPropertyBlock(block, i);
                     }
-                    else slots.Add(new Slot { renderer = mesh, index = i, color = material.GetColor(BaseColor), emission = material.GetColor(EmissionColor), smoothness = material.GetFloat(Smoothness) });
+                    else slots.Add(new Slot { renderer = meshRenderer, index = i, color = material.GetColor(BaseColor), emission = material.GetColor(EmissionColor), smoothness = material.GetFloat(Smoothness) });
                 }
             }
             SetPower(0);
