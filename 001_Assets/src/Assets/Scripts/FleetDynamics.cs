@@ -11,7 +11,7 @@ namespace NomadGame.Fleet
     {
         public NomadPlayground game;
         public string startingHull = "T4_Layout", startingPreset = "Explorer"; public bool startInSpace = true;
-        NomadFlightEffects fx; NomadLighting nav;
+        NomadFlightEffects fx; NomadLighting lighting;
         Transform[] jetTemplates; ParticleSystem[] exhaust, cores, sparks;
         int mainIndex, smallIndex, selected;
         Vector2 scrollSlots, scrollModules;
@@ -23,7 +23,7 @@ namespace NomadGame.Fleet
 
         void Start()
         {
-            fx = game.GetComponent<NomadFlightEffects>(); nav = game.GetComponent<NomadLighting>();
+            fx = game.GetComponent<NomadFlightEffects>(); lighting = game.GetComponent<NomadLighting>();
             jetTemplates = game.jets; exhaust = fx.exhaust; cores = fx.cores; sparks = fx.sparks;
             mainIndex = Array.FindIndex(game.thrusters, t => t.name.StartsWith("MAIN"));
             smallIndex = Array.FindIndex(game.thrusters, t => t.name.Contains("SIDE"));
@@ -38,8 +38,7 @@ namespace NomadGame.Fleet
             Preset chosen = Array.Find(FleetCatalog.Shared.presets, p => p.name == preset && p.loadout.hull == id);
             if (!source || chosen == null) { message = "Configuratie necunoscuta."; return false; }
             if (Active && Active.hullId == id) return Apply(chosen.loadout);
-            Vector3 place = game.ship.position; Quaternion attitude = game.ship.rotation;
-            FleetVessel generated = Instantiate(source, place, attitude);
+            FleetVessel generated = Instantiate(source, game.ship.position, game.ship.rotation);
             if (!generated.TryInstall(chosen.loadout, out message)) { Destroy(generated.gameObject); return false; }
             FleetVessel previous = Active; Active = generated; selected = 0;
             game.ship = generated.transform; game.flight = generated.Flight; game.pilotSeat = generated.seat; game.boardingPoint = generated.boarding;
@@ -53,14 +52,14 @@ namespace NomadGame.Fleet
             if (fx.reentry) fx.reentry.transform.SetParent(generated.transform, false);
             if (fx.reentryLight) fx.reentryLight.transform.SetParent(generated.transform, false);
             // Exterior and navigation lights are re-bound to the newly fitted component, not to the previous hull.
-            if (nav)
+            if (lighting)
             {
-                nav.cabinLights = generated.GetComponentsInChildren<Light>().Where(l => l.name == "Cabin light").ToArray();
-                nav.landingLights = generated.GetComponentsInChildren<Light>().Where(l => l.name == "Landing light").ToArray();
-                nav.beacons = generated.GetComponentsInChildren<Renderer>().Where(r => r.name == "Position lamp").ToArray();
-                nav.beaconColors = nav.beacons.Select(r => r.transform.localPosition.x < 0 ? Color.red : Color.green).ToArray();
-                nav.beaconLights = nav.beacons.Select(r => r.GetComponent<Light>()).ToArray();
-                nav.hullWashLights = generated.GetComponentsInChildren<Light>(true).Where(l => l.name == "Hull wash").ToArray();
+                lighting.cabinLights = generated.GetComponentsInChildren<Light>().Where(l => l.name == "Cabin light").ToArray();
+                lighting.landingLights = generated.GetComponentsInChildren<Light>().Where(l => l.name == "Landing light").ToArray();
+                lighting.beacons = generated.GetComponentsInChildren<Renderer>().Where(r => r.name == "Position lamp").ToArray();
+                lighting.beaconColors = lighting.beacons.Select(r => r.transform.localPosition.x < 0 ? Color.red : Color.green).ToArray();
+                lighting.beaconLights = lighting.beacons.Select(r => r.GetComponent<Light>()).ToArray();
+                lighting.hullWashLights = generated.GetComponentsInChildren<Light>(true).Where(l => l.name == "Hull wash").ToArray();
             }
             // Existing references left by the temporary ship are invalid after destroying its hierarchy.
             generated.EquipmentChanged += BindEffects; BindEffects();
@@ -107,9 +106,9 @@ namespace NomadGame.Fleet
                 fx.engineThroats[i] = fitted.model.GetComponentsInChildren<Renderer>().FirstOrDefault(r => r.name == "CoreLight");
                 if (fx.engineThroats[i] && main)
                 {
-                    var core = new GameObject("Nozzle spill").AddComponent<Light>(); core.transform.SetParent(fitted.jet, false);
-                    core.type = LightType.Point; core.range = 3.2f; core.color = new Color(.15f, .63f, 1); core.intensity = 0;
-                    fx.engineLights[i] = core;
+                    var spill = new GameObject("Nozzle spill").AddComponent<Light>(); spill.transform.SetParent(fitted.jet, false);
+                    spill.type = LightType.Point; spill.range = 3.2f; spill.color = new Color(.15f, .63f, 1); spill.intensity = 0;
+                    fx.engineLights[i] = spill;
                 }
                 game.nozzleRadii[i] = radius;
                 fx.exhaust[i] = CopyParticles(exhaust[template], fitted.jet, radius * .34f, color);
@@ -195,7 +194,7 @@ namespace NomadGame.Fleet
                 line.startWidth = 0.82f * scale; line.endWidth = 1.05f * scale; line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; line.receiveShadows = false;
                 line.SetPosition(0, Vector3.zero); line.SetPosition(1, Vector3.zero); component.laser = line;
             }
-            else { var projectile = shot.GetComponent<Collider>(); projectile.enabled = false; Destroy(projectile); shot.transform.localScale = new Vector3(.11f, .11f, 1.4f) * scale; shot.GetComponent<Renderer>().sharedMaterial = Resources.Load<Material>("FleetPalette/" + (specification.family == "mining" ? "Amber" : "Lamp")); }
+            else { var collider = shot.GetComponent<Collider>(); collider.enabled = false; Destroy(collider); shot.transform.localScale = new Vector3(.11f, .11f, 1.4f) * scale; shot.GetComponent<Renderer>().sharedMaterial = Resources.Load<Material>("FleetPalette/" + (specification.family == "mining" ? "Amber" : "Lamp")); }
         }
         void Advance(float distance) { transform.position += direction * distance; remaining -= distance;
             if (!laser) return; beamLength = Mathf.Min(beamLength + distance, 4f); laser.SetPosition(0, Vector3.back * beamLength); }

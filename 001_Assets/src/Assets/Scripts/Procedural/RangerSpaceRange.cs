@@ -59,14 +59,14 @@ namespace NomadGame.Fleet
 
         void OnDestroy()
         {
-            foreach (var shooting in targets)
-                if (shooting) Destroy(shooting.gameObject);
+            foreach (var target in targets)
+                if (target) Destroy(target.gameObject);
         }
 
         public void SetTargetsVisible(bool visible)
         {
-            foreach (var shooting in targets)
-                if (shooting) shooting.gameObject.SetActive(visible);
+            foreach (var target in targets)
+                if (target) target.gameObject.SetActive(visible);
             enabled = visible;
         }
 
@@ -77,10 +77,10 @@ namespace NomadGame.Fleet
             label ??= new GUIStyle(GUI.skin.label) { fontSize = 13, alignment = TextAnchor.MiddleCenter };
             var configured = GUI.color;
             bool hit = false;
-            foreach (var shooting in targets)
+            foreach (var target in targets)
             {
-                if (!shooting) continue;
-                var ship = shooting.Vessel;
+                if (!target) continue;
+                var ship = target.Vessel;
                 var world = ship.transform.position + ship.transform.up * (ship.Spec.height + 2f);
                 var screen = game.view.WorldToScreenPoint(world);
                 if (screen.z <= 0f || screen.x < 0f || screen.x > Screen.width || screen.y < 0f || screen.y > Screen.height) continue;
@@ -88,7 +88,7 @@ namespace NomadGame.Fleet
                 var y = Screen.height - screen.y;
                 var distance = Vector3.Distance(game.ship.position, ship.transform.position);
                 var fraction = ship.Integrity / ship.Spec.integrity;
-                var flash = Time.time - shooting.LastHitTime < 0.18f;
+                var flash = Time.time - target.LastHitTime < 0.18f;
                 hit |= flash;
                 GUI.color = flash ? new Color(1f, 0.68f, 0.24f) : new Color(0.68f, 0.9f, 0.96f);
                 var status = fraction <= 0f ? "DEZACTIVAT" : distance.ToString("0") + " m";

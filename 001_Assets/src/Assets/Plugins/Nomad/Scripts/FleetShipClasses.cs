@@ -94,11 +94,11 @@ namespace NomadGame.Fleet
                 if (mount.hideHousing)
                     foreach (MeshRenderer housing in model.GetComponentsInChildren<MeshRenderer>(true))
                         housing.enabled = false;
-                Fitted record = new Fitted { mount = mount, spec = module, model = model, record = entry, rounds = module.ammo };
+                Fitted fitted = new Fitted { mount = mount, spec = module, model = model, record = entry, rounds = module.ammo };
                 if (retained.TryGetValue(entry.socket, out Fitted previous) && previous.spec.id == entry.module)
                 {
-                    record.rounds = previous.rounds;
-                    record.cooldown = previous.cooldown;
+                    fitted.rounds = previous.rounds;
+                    fitted.cooldown = previous.cooldown;
                 }
                 if (module.thrust > 0f)
                 {
@@ -107,9 +107,9 @@ namespace NomadGame.Fleet
                     exit.SetParent(model, true);
                     exit.rotation = Quaternion.LookRotation(parent.up, parent.forward);
                     exit.position = parent.position + parent.up * model.localScale.x * (module.exitDepth > 0f ? module.exitDepth : mount.visualBank == "RangerRCS" ? 0.14f : ExitDepth(module.family));
-                    record.jet = exit;
+                    fitted.jet = exit;
                 }
-                installed.Add(record);
+                installed.Add(fitted);
             }
 
             bool first = Configuration == null;
@@ -267,7 +267,7 @@ namespace NomadGame.Fleet
                     continue;
                 module.model.localRotation = Quaternion.Euler(-pitch, yaw, 0f);
 
-                float local3dScale = module.model.localScale.x;
+                float scale = module.model.localScale.x;
                 Vector3 muzzle = module.model.TransformPoint(new Vector3(0f, 0.72f, 2.8f));
                 if (Physics.Raycast(muzzle, aim, out RaycastHit earlyHit, Mathf.Max(2f, Spec.length))
                     && earlyHit.collider.GetComponentInParent<FleetVessel>() == this)
@@ -278,7 +278,7 @@ namespace NomadGame.Fleet
                     module.cooldown = Time.time + 1f / (weapon.fireRate * module.record.health);
                     if (weapon.ammo > 0)
                         module.rounds--;
-                    FleetShot.Launch(this, weapon, muzzle, aim.normalized, local3dScale);
+                    FleetShot.Launch(this, weapon, muzzle, aim.normalized, scale);
                     fired++;
                 }
             }
@@ -321,8 +321,7 @@ namespace NomadGame.Fleet
                     && Mathf.Abs(local.z - 0.4f) < 2.5f + reach;
             }
 
-            float target = parting ? 1f : 0f;
-            float moved = Mathf.MoveTowards(opening, target, Time.deltaTime / 0.72f);
+            float moved = Mathf.MoveTowards(opening, parting ? 1f : 0f, Time.deltaTime / 0.72f);
             if (opening == moved)
                 return;
             opening = moved;
@@ -343,8 +342,8 @@ namespace NomadGame.Fleet
 
         public static void Spawn(Transform surface, Vector3 point, Vector3 normal)
         {
-            Material lineMaterial = Resources.Load<Material>("FleetPalette/RangerLaserImpact");
-            if (!lineMaterial)
+            Material material = Resources.Load<Material>("FleetPalette/RangerLaserImpact");
+            if (!material)
                 return;
             GameObject root = new GameObject("Laser impact");
             root.transform.SetPositionAndRotation(point + normal * 0.16f, Quaternion.LookRotation(normal));
@@ -353,8 +352,8 @@ namespace NomadGame.Fleet
 
             RangerLaserImpact effect = root.AddComponent<RangerLaserImpact>();
             effect.born = Time.time;
-            effect.Burst(lineMaterial, "White hot flash", 1, 1.35f, 0.18f, false);
-            effect.Burst(lineMaterial, "Molten sparks", 18, 0.13f, 0.48f, true);
+            effect.Burst(material, "White hot flash", 1, 1.35f, 0.18f, false);
+            effect.Burst(material, "Molten sparks", 18, 0.13f, 0.48f, true);
             effect.flash = root.AddComponent<Light>();
             effect.flash.color = new Color(1f, 0.57f, 0.18f);
             effect.flash.range = 3.2f;
@@ -390,9 +389,9 @@ namespace NomadGame.Fleet
                 new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(new Color(1f, 0.58f, 0.22f), 1f) },
                 new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0.85f, 0.25f), new GradientAlphaKey(0f, 1f) });
             colour.color = heat;
-            ParticleSystem.SizeOverLifetimeModule size2 = particles.sizeOverLifetime;
-            size2.enabled = true;
-            size2.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, 0.15f));
+            ParticleSystem.SizeOverLifetimeModule sizeOverLifetime = particles.sizeOverLifetime;
+            sizeOverLifetime.enabled = true;
+            sizeOverLifetime.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, 0.15f));
             ParticleSystemRenderer renderer = particles.GetComponent<ParticleSystemRenderer>();
             renderer.sharedMaterial = material;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -502,12 +501,12 @@ namespace NomadGame.Fleet
         public void Initialize(FleetVessel vessel)
         {
             Vessel = vessel;
-            Mesh bounds = Resources.Load<Mesh>("FleetShips/RangerImpactHull");
-            if (bounds && !transform.Find("Impact surface"))
+            Mesh impactMesh = Resources.Load<Mesh>("FleetShips/RangerImpactHull");
+            if (impactMesh && !transform.Find("Impact surface"))
             {
                 GameObject surface = new GameObject("Impact surface");
                 surface.transform.SetParent(transform, false);
-                surface.AddComponent<MeshCollider>().sharedMesh = bounds;
+                surface.AddComponent<MeshCollider>().sharedMesh = impactMesh;
             }
         }
 
