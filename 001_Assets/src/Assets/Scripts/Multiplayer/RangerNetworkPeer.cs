@@ -127,11 +127,10 @@ namespace NomadGame.Multiplayer
             {
                 if (!Visual)
                 {
-                    var prefab = Resources.Load<FleetVessel>("FleetShips/T4_Layout");
-                    Visual = Instantiate(prefab, State.Value.LocalPosition(universe), State.Value.Rotation);
+                    Visual = Instantiate(Resources.Load<FleetVessel>("FleetShips/T4_Layout"), State.Value.LocalPosition(universe), State.Value.Rotation);
                     Visual.name = "Ranger · " + DisplayName;
                     var preset = System.Array.Find(FleetCatalog.Shared.presets, p => p.loadout.hull == "T4_Layout" && p.name == "Explorer");
-                    if (!Visual.TryInstall(preset.loadout, out string result)) { Destroy(Visual.gameObject); enabled = false; return; }
+                    if (!Visual.TryInstall(preset.loadout, out _)) { Destroy(Visual.gameObject); enabled = false; return; }
                     Visual.Flight.SetPiloted(false);
                     Visual.Flight.enabled = false;
                     Visual.enabled = false;
@@ -246,9 +245,9 @@ namespace NomadGame.Multiplayer
                 if (hit)
                 {
                     Vector3 impactWorld = shot.point + shot.direction * nearest;
-                    int through = Mathf.Min(45, hit.Shield.Value);
-                    hit.Shield.Value -= through;
-                    hit.Health.Value = Mathf.Max(0, hit.Health.Value - (45 - through));
+                    int absorbed = Mathf.Min(45, hit.Shield.Value);
+                    hit.Shield.Value -= absorbed;
+                    hit.Health.Value = Mathf.Max(0, hit.Health.Value - (45 - absorbed));
                     hit.lastCombat = now;
                     bool killed = !hit.Alive;
                     if (killed) { Kills.Value++; hit.Deaths.Value++; hit.RespawnAt.Value = now + 4d; }
@@ -268,17 +267,17 @@ namespace NomadGame.Multiplayer
         public static bool RayHull(Vector3 origin, Vector3 direction, RangerFlightState state, float maximum, out float distance, out Vector3 normal)
         {
             var inverse = Quaternion.Inverse(state.Rotation);
-            Vector3 origin2 = inverse * (origin - RangerTrainingGround.Absolute(state)) - new Vector3(0f, 5f, 0f);
-            Vector3 direction2 = inverse * direction;
+            Vector3 localOrigin = inverse * (origin - RangerTrainingGround.Absolute(state)) - new Vector3(0f, 5f, 0f);
+            Vector3 localDirection = inverse * direction;
             var half = new Vector3(7.4f, 4.3f, 14.5f);
             float enter = 0f, exit = maximum; Vector3 slabNormal = Vector3.zero;
             for (int axis = 0; axis < 3; axis++)
             {
-                float component = direction2[axis];
+                float component = localDirection[axis];
                 if (Mathf.Abs(component) < .000001f)
-                { if (origin2[axis] < -half[axis] || origin2[axis] > half[axis]) { distance = 0f; normal = default; return false; } continue; }
-                float t0 = (-half[axis] - origin2[axis]) / component;
-                float t1 = (half[axis] - origin2[axis]) / component;
+                { if (localOrigin[axis] < -half[axis] || localOrigin[axis] > half[axis]) { distance = 0f; normal = default; return false; } continue; }
+                float t0 = (-half[axis] - localOrigin[axis]) / component;
+                float t1 = (half[axis] - localOrigin[axis]) / component;
                 float sign = -1f;
                 if (t0 > t1) { (t0, t1) = (t1, t0); sign = 1f; }
                 if (t0 > enter) { enter = t0; slabNormal = Vector3.zero; slabNormal[axis] = sign; }
