@@ -1,4 +1,4 @@
-// Issue 4: the fleet catalog and prefabs under Resources at work through the game's code: validation,
+// The fleet catalog and prefabs under Resources at work through the game's code: validation,
 // statistics, fitting, storage, damage, shots at a range target and mining.
 using System;
 using System.IO;

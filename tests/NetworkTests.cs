@@ -287,7 +287,7 @@ namespace Nomad.Tests
         }
 
 
-        // Issue 6's check by use: register, connect (slot 0, then slot 1 beside it), see the other's name tag when looking
+        // Two player clients: register, connect (slot 0, then slot 1 beside it), see the other's name tag when looking
         // aside (C + mouse), F4's rule notice, a used name refused with its reason, a client quitting removes its ship.
         [Fact]
         public void ServerAndTwoClientProcessesPlayTogether()
