@@ -205,9 +205,7 @@ namespace NomadGame.Multiplayer
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             }
-            catch (IOException) { context.Response.Abort(); }
-            catch (HttpListenerException) { context.Response.Abort(); }
-            catch (ObjectDisposedException) { context.Response.Abort(); }
+            catch (Exception e) when (e is IOException or HttpListenerException or ObjectDisposedException) { context.Response.Abort(); }
         }
 
         public void Dispose()
